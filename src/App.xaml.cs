@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LANDETRO.DebuglogViewer
+{
+    public partial class App : Application
+    {
+    }
+}
