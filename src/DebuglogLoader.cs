@@ -223,19 +223,23 @@ namespace LANDETRO.DebuglogViewer
         protected internal List<DebuglogEntry> ParseEntries(string lines, ref int nextEntryIndex)
         {
             List<Exception> unusedParseExceptions;
-            var entries = this.ParseEntries(lines, ref nextEntryIndex, out unusedParseExceptions);
+            int unusedParsedLength;
+            var entries = this.ParseEntries(lines, ref nextEntryIndex, out unusedParseExceptions, out unusedParsedLength);
 
             return entries;
         }
 
-        protected internal List<DebuglogEntry> ParseEntries(string lines, ref int nextEntryIndex, out List<Exception> parseExceptions)
+        protected internal List<DebuglogEntry> ParseEntries(string lines, ref int nextEntryIndex, out List<Exception> parseExceptions, out int parsedLength)
         {
             var entries = new List<DebuglogEntry>();
             parseExceptions = new List<Exception>();
+            // The length of lines up to the end of the last whole entry, skipped or not.
+            parsedLength = 0;
 
             var matches = DebuglogLoader.DebuglogRegex.Matches(lines);
             foreach (Match match in matches)
             {
+                parsedLength = match.Index + match.Length;
                 try
                 {
                     // Example: "2012-03-04", "05:06:07" and "89" join to "2012-03-04 05:06:07.89",
@@ -303,8 +307,8 @@ namespace LANDETRO.DebuglogViewer
                 while (bytesRead < length)
                 {
                     var read = stream.Read(data, bytesRead, length - bytesRead);
-                    // When the file shrinks mid-read, the rest of the array stays zero-filled, and
-                    // NextPosition still moves to the requested end.
+                    // When the file shrinks mid-read, the rest of the array stays zero-filled; no
+                    // entry matches there, so NextPosition stays before it.
                     if (read == 0)
                     {
                         // The file got shorter while reading.
@@ -344,14 +348,16 @@ namespace LANDETRO.DebuglogViewer
 
             string lines;
             List<DebuglogEntry> entries;
+            List<Exception> unusedParseExceptions;
+            int parsedLength;
             using (var outputStream = new MemoryStream(data))
             using (var reader = new StreamReader(outputStream))
             {
                 lines = reader.ReadToEnd();
-                // Bytes past NextPosition that hold a partial last line are not matched by the
-                // regex, yet NextPosition still moves past them, so the part of that entry already
-                // read is not read again.
-                entries = this.ParseEntries(lines, ref nextEntryIndex);
+                // A partial last line is not matched by the regex, and NextPosition moves only to
+                // the end of the last whole entry, so that line is read again, whole, once its
+                // newline arrives.
+                entries = this.ParseEntries(lines, ref nextEntryIndex, out unusedParseExceptions, out parsedLength);
 
                 lock (this.DebuglogEntries)
                 {
@@ -360,7 +366,7 @@ namespace LANDETRO.DebuglogViewer
                 
                 // Update next state.
                 this.NextEntryIndex = nextEntryIndex;
-                this.NextPosition = sourceFileSize;
+                this.NextPosition = sourceFileSize - reader.CurrentEncoding.GetByteCount(lines.Substring(parsedLength));
             }
         }
 

@@ -143,6 +143,11 @@ namespace LANDETRO.DebuglogViewer
             }
         }
 
+        public FileSystemNode(string path, bool isDirectory, FileSystemNode parent = null, string fileSearchPattern = "*")
+            : this(isDirectory ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path), parent, fileSearchPattern)
+        {
+        }
+
 
 
         public static ICollection<FileSystemNode> LoadRoots(string fileSearchPattern = "*")

@@ -277,8 +277,8 @@ namespace LANDETRO.DebuglogViewer
         }
 
         /// <summary>
-        /// This follows the same cancel-then-restart pattern as UpdateFilter. The timer is created
-        /// once, on the first call, and keeps the arguments captured by that lambda.
+        /// This follows the same cancel-then-restart pattern as UpdateFilter. Only typing arms the
+        /// timer, so its delayed search runs inclusive and forward, whatever the first call asked.
         /// </summary>
         protected void PerformSearch(Boolean inclusive, Boolean forward, Boolean immediate = true)
         {
@@ -293,7 +293,7 @@ namespace LANDETRO.DebuglogViewer
             // Make sure we have a timer to work with:
             if (SearchTextUpdateTimer == null)
                 SearchTextUpdateTimer = new Timer(
-                      (state) => Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() => PerformSearch(forward, true)))
+                      (state) => Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() => PerformSearch(true, true)))
                     , null
                     , Timeout.Infinite
                     , Timeout.Infinite
