@@ -97,7 +97,7 @@ namespace LANDETRO.DebuglogViewer
                 {
                     existentDebuglogLoaders.Add(debuglogLoader);
                 }
-                else
+                else if (!newPaths.Contains(fullPath, StringComparer.OrdinalIgnoreCase))
                 {
                     newPaths.Add(fullPath);
                 }
@@ -140,6 +140,13 @@ namespace LANDETRO.DebuglogViewer
             var finalizeTask = processTask.ContinueWith(
                 antecedent =>
                 {
+                    // A file that an earlier batch opened meanwhile keeps that batch's loader.
+                    foreach (var debuglogLoader in newlyCreatedDebuglogLoaders.Where(loader => this.DebuglogLoadersDictionary.ContainsKey(loader.SourceFilePath)).ToList())
+                    {
+                        newlyCreatedDebuglogLoaders.Remove(debuglogLoader);
+                        existentDebuglogLoaders.Add(this.DebuglogLoadersDictionary[debuglogLoader.SourceFilePath]);
+                    }
+
                     // Every loader is started before any is added to the list, so the selection
                     // change below merges loaders that are already running.
                     foreach (var debuglogLoader in newlyCreatedDebuglogLoaders)
@@ -326,8 +333,10 @@ namespace LANDETRO.DebuglogViewer
 
                 // Holding the loader's entry lock while copying and subscribing means no entry can
                 // be added between the snapshot and the subscription, so none is missed or counted
-                // twice.
+                // twice. The merged set's lock, taken inside it as ProcessCollectionChanged does,
+                // keeps a loader merged earlier from adding to the set during the copy.
                 lock (debuglogLoader.DebuglogEntries)
+                lock (mergedDebuglogEntries)
                 {
                     // Each loader's entries are passed as already sorted, so the merged set can
                     // insert them without re-sorting each source.

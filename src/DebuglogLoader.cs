@@ -258,7 +258,7 @@ namespace LANDETRO.DebuglogViewer
                         int.Parse(match.Groups["threadID"].Value, NumberStyles.HexNumber),
                         match.Groups["eventType"].Value.Trim(),
                         match.Groups["source"].Value,
-                        match.Groups["description"].Value.Replace("\r;", "\r")
+                        match.Groups["description"].Value.Replace("\n;", "\n").Replace("\r;", "\r")
                     );
                     entries.Add(entry);
                 }

@@ -175,10 +175,12 @@ namespace LANDETRO.DebuglogViewer
             var fileNodes =
                 from searchPattern in fileSearchPatterns
                 from childInfo in currentDirectoryInfo.GetFiles(searchPattern)
-                orderby childInfo.Name
-                select new FileSystemNode(childInfo, parent: this, fileSearchPattern: null);
+                group childInfo by childInfo.Name into sameNamedInfos
+                orderby sameNamedInfos.Key
+                select new FileSystemNode(sameNamedInfos.First(), parent: this, fileSearchPattern: null);
 
-            // Directories are listed first, then files sorted by name across all the patterns.
+            // Directories are listed first, then files sorted by name across all the patterns,
+            // each file once even where several patterns match it.
             var childNodes = directoryNodes.Concat(fileNodes);
 
             return childNodes.ToList();

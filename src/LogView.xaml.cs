@@ -181,9 +181,11 @@ namespace LANDETRO.DebuglogViewer
 
             if (immediate)
             {
-                // This depends on the template's ScrollViewer being found. Before the grid has its
-                // visual children, EntriesDataGridScrollViewer returns null.
-                EntriesDataGridScrollViewer.ScrollToBottom();
+                // Before the grid has its visual children, EntriesDataGridScrollViewer returns null
+                // and there is nothing to scroll yet; the timer is still stopped and the flag
+                // cleared, so the next burst arms it again.
+                if (EntriesDataGridScrollViewer != null)
+                    EntriesDataGridScrollViewer.ScrollToBottom();
                 AutoScrollTimer.Change(Timeout.Infinite, Timeout.Infinite);  // Stop timer
                 AutoScrollPending = false;
             }

@@ -121,13 +121,15 @@ namespace LANDETRO.DebuglogViewer
             lock (this.SyncLock)
             {
                 this.ThrowIfStarted();
+
+                // Capture the current file info to compare with future polls
+                this.FileInfo.Refresh();
+                // Start throws if the file does not exist when it reads Length, before the poller
+                // counts as started, so Start can be called again.
+                this.LastSize = this.FileInfo.Length;
+
                 this.IsStarted = true;
             }
-            
-            // Capture the current file info to compare with future polls
-            this.FileInfo.Refresh();            
-            // Start throws if the file does not exist when it reads Length.
-            this.LastSize = this.FileInfo.Length;
 
             if (this.FileSystemWatcher != null)
             {

@@ -41,8 +41,7 @@ namespace LANDETRO.DebuglogViewer.Tests
                 Assert.Equal(0x1A2B, first.ProcessID);
                 Assert.Equal(0x3C, first.ThreadID);
                 Assert.Equal("Error", first.EventType);
-                Assert.StartsWith("Connection lost\r\n", first.Description);
-                Assert.EndsWith("retrying", first.Description);
+                Assert.Equal("Connection lost\r\nretrying", first.Description);
                 Assert.Equal("last", loader.DebuglogEntries[1].Description);
             }
         }
