@@ -45,8 +45,8 @@ namespace LANDETRO.DebuglogViewer
             ICollection<DebuglogLoader> validDebuglogLoaders,
             CancellationTokenSource cancellationTokenSource)
         {
-            string skippedLines;
-            if (debuglogLoader.CheckHeader(out skippedLines))
+            string errorMessage;
+            if (debuglogLoader.CheckHeader(out errorMessage))
             {
                 validDebuglogLoaders.Add(debuglogLoader);
 
@@ -57,7 +57,7 @@ namespace LANDETRO.DebuglogViewer
                 "The header of the debuglog file does not meet the expected format." + Environment.NewLine +
                 "Do you want to open it anyway?" + Environment.NewLine +
                 Environment.NewLine +
-                skippedLines + Environment.NewLine +
+                errorMessage + Environment.NewLine +
                 Environment.NewLine +
                 "Debuglog file:" + Environment.NewLine +
                 "\"" + debuglogLoader.SourceFilePath + "\"",
@@ -384,9 +384,9 @@ namespace LANDETRO.DebuglogViewer
             // The merged set replaces the property only on the UI thread and only if no newer
             // merge has cancelled this token.
             var finalizeTask = mergedTask.ContinueWith(
-                (antecedant) =>
+                (antecedent) =>
                 {
-                    this.MergedDebuglogEntries = antecedant.Result;
+                    this.MergedDebuglogEntries = antecedent.Result;
                 },
                 cancellationToken,
                 TaskContinuationOptions.OnlyOnRanToCompletion,

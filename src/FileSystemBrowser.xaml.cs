@@ -128,10 +128,10 @@ namespace LANDETRO.DebuglogViewer
 			// Errors from the load are routed to HandleErrors; the continuation runs only on
 			// successful completion, so a failed or cancelled load leaves Roots empty.
 			loadTask.HandleErrors();
-			loadTask.ContinueWith((antecedant) =>
+			loadTask.ContinueWith((antecedent) =>
 			{
 				// Add the roots to the control
-				foreach (FileSystemNode fileSystemNode in antecedant.Result)
+				foreach (FileSystemNode fileSystemNode in antecedent.Result)
 				{
 					// Runs on the UI thread through the captured synchronization context, because
 					// Roots is bound to the tree view and must not be changed from a worker
@@ -179,18 +179,18 @@ namespace LANDETRO.DebuglogViewer
 		{
 			// Determine the filter to use to get all the files
 			const string anyFiles = "All files (*.*)|*.*";
-			string filter1 = anyFiles;
-			string filter2 = FileSearchPattern;
-			if (filter2 != "*")
+			string filter = anyFiles;
+			string fileSearchPattern = FileSearchPattern;
+			if (fileSearchPattern != "*")
 			{
 				// A pattern like "*.log|*.txt" becomes "*.log;*.txt", since the dialog filter uses
 				// '|' to split description from pattern and ';' to join patterns within one entry.
-				filter1 = filter2.Replace('|', ';');
-				filter1 = "Filtered files (" + filter1 + ")|" + filter1 + "|" + anyFiles;
+				filter = fileSearchPattern.Replace('|', ';');
+				filter = "Filtered files (" + filter + ")|" + filter + "|" + anyFiles;
 			}
 			
 			// Open the file from the user's system
-			OpenFileDialog openFile = new OpenFileDialog {Filter = filter1, Multiselect = true};
+			OpenFileDialog openFile = new OpenFileDialog {Filter = filter, Multiselect = true};
 			bool? loadFiles = openFile.ShowDialog();
 			// ShowDialog can return null or false; both mean the user did not confirm, so nothing
 			// is opened.
@@ -230,10 +230,10 @@ namespace LANDETRO.DebuglogViewer
 			createFileSystemNodeTask.HandleErrors();
 			// Not tied to the browser's cancellation token, so a root added by the user survives a
 			// later reload in progress, although LoadRootsAsync clears Roots when it runs again.
-			createFileSystemNodeTask.ContinueWith((antecedant) =>
+			createFileSystemNodeTask.ContinueWith((antecedent) =>
 			{
 				// When the result of the task returns
-				FileSystemNode fileSystemNode = antecedant.Result;
+				FileSystemNode fileSystemNode = antecedent.Result;
 
 				// Add to the roots
 				Roots.Add(fileSystemNode);

@@ -208,11 +208,11 @@ namespace LANDETRO.DebuglogViewer
             task.HandleErrors();
 
             // Now update the GUI thread with our results.
-            var updateTask = task.ContinueWith(delegate(Task<ICollection<FileSystemNode>> antecedant)
+            var updateTask = task.ContinueWith(delegate(Task<ICollection<FileSystemNode>> antecedent)
             {
                 this.Children.Clear();
                 
-                foreach (var childNode in antecedant.Result)
+                foreach (var childNode in antecedent.Result)
                 {
                     this.Children.Add(childNode);
                 }
@@ -221,7 +221,7 @@ namespace LANDETRO.DebuglogViewer
             updateTask.HandleErrors();
 
             // If loading faulted, gracefully un-expand.
-            var unexpandTask = task.ContinueWith(delegate(Task<ICollection<FileSystemNode>> antecedant)
+            var unexpandTask = task.ContinueWith(delegate(Task<ICollection<FileSystemNode>> antecedent)
             {
                 // Collapsing after a failure, such as access denied, lets the next expand try
                 // again.

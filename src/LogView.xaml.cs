@@ -133,7 +133,7 @@ namespace LANDETRO.DebuglogViewer
         void mergedDebuglogEntries_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (IsAutoScroll)
-                ScrollToBottom(false);  // We want to check this AFTER we updated entriedDataGrid!
+                ScrollToBottom(false);  // We want to check this AFTER we updated entriesDataGrid!
         }
 
         public Boolean IsAutoScroll
@@ -446,7 +446,7 @@ namespace LANDETRO.DebuglogViewer
                 );
             constructSuggestionsTask.HandleErrors();
             constructSuggestionsTask.ContinueWith(
-                  (antecedant) => FilterSuggestions = antecedant.Result
+                  (antecedent) => FilterSuggestions = antecedent.Result
                 , cancellationToken
                 , TaskContinuationOptions.OnlyOnRanToCompletion
                 , TaskScheduler.FromCurrentSynchronizationContext()
@@ -479,7 +479,7 @@ namespace LANDETRO.DebuglogViewer
                 );
             constructSuggestionsTask.HandleErrors();
             constructSuggestionsTask.ContinueWith(
-                  (antecedant) => SearchSuggestions = antecedant.Result
+                  (antecedent) => SearchSuggestions = antecedent.Result
                 , cancellationToken
                 , TaskContinuationOptions.OnlyOnRanToCompletion
                 , TaskScheduler.FromCurrentSynchronizationContext()
