@@ -18,9 +18,7 @@ namespace LANDETRO.DebuglogViewer
         {
             get
             {
-                var version = Assembly.GetExecutingAssembly().GetName().Version;
-
-                return version;
+                return Assembly.GetExecutingAssembly().GetName().Version;
             }
         }
 
@@ -34,10 +32,7 @@ namespace LANDETRO.DebuglogViewer
                     return "";
                 }
 
-                var assemblyCopyrightAttribute = (AssemblyCopyrightAttribute)attribute;
-                var copyright = assemblyCopyrightAttribute.Copyright;
-
-                return copyright;
+                return ((AssemblyCopyrightAttribute)attribute).Copyright;
             }
         }
 

@@ -61,16 +61,10 @@ namespace LANDETRO.DebuglogViewer
             }
 
             // Use modulus to rotate among the various colors.
-            var i = entry.DebuglogLoader.OpenSequenceNumber;
-
             // The sequence number is assumed non-negative; a negative value would give a negative
             // remainder and an out-of-range index. Example: with 20 brushes, sequence 23 maps to
             // brush 3.
-            var modulus = i % this.AllowedBrushes.Count;
-
-            var brush = this.AllowedBrushes[modulus];
-
-            return brush;
+            return this.AllowedBrushes[entry.DebuglogLoader.OpenSequenceNumber % this.AllowedBrushes.Count];
         }
 
         public Object ConvertBack(Object value, Type targetType, Object parameter, CultureInfo culture)

@@ -115,12 +115,10 @@ namespace LANDETRO.DebuglogViewer
                 {
                     foreach (string newPath in newPaths)
                     {
-                        string capturedNewPath = newPath;
                         // The post-increment advances the local counter only; the shared
                         // NextOpenSequenceNumber is written back on the UI thread after all
                         // headers are checked, so a cancelled batch consumes no numbers.
-                        int seqNum = nextOpenSequenceNumber++;
-                        var newDebuglogLoader = new DebuglogLoader(capturedNewPath, seqNum, uiDispatcher);
+                        var newDebuglogLoader = new DebuglogLoader(newPath, nextOpenSequenceNumber++, uiDispatcher);
 
                         this.CheckHeader(newDebuglogLoader, newlyCreatedDebuglogLoaders, cancellationTokenSource);
 

@@ -224,9 +224,7 @@ namespace LANDETRO.DebuglogViewer
         {
             List<Exception> unusedParseExceptions;
             int unusedParsedLength;
-            var entries = this.ParseEntries(lines, ref nextEntryIndex, out unusedParseExceptions, out unusedParsedLength);
-
-            return entries;
+            return this.ParseEntries(lines, ref nextEntryIndex, out unusedParseExceptions, out unusedParsedLength);
         }
 
         protected internal List<DebuglogEntry> ParseEntries(string lines, ref int nextEntryIndex, out List<Exception> parseExceptions, out int parsedLength)
@@ -285,9 +283,7 @@ namespace LANDETRO.DebuglogViewer
         {
             // Sharing write and delete lets the logging process keep appending to the file, or
             // replace it, while it is being read.
-            var stream = new FileStream(this.SourceFilePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
-
-            return stream;
+            return new FileStream(this.SourceFilePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
         }
 
         protected byte[] LoadFileContent(long startPosition, long endPosition)
@@ -484,9 +480,7 @@ namespace LANDETRO.DebuglogViewer
         public bool CheckHeader()
         {
             string unusedErrorMessage;
-            var passes = this.CheckHeader(out unusedErrorMessage);
-
-            return passes;
+            return this.CheckHeader(out unusedErrorMessage);
         }
 
         public bool CheckHeader(out string errorMessage)

@@ -223,9 +223,7 @@ namespace LANDETRO.DebuglogViewer
 			string fileSearchPattern = FileSearchPattern;
 			Task<FileSystemNode> createFileSystemNodeTask = Task.Factory.StartNew(() =>
 			{
-				DirectoryInfo directoryInfo = new DirectoryInfo(directoryPath);
-				FileSystemNode fileSystemNode = new FileSystemNode(directoryInfo, null, fileSearchPattern);
-				return fileSystemNode;
+				return new FileSystemNode(new DirectoryInfo(directoryPath), null, fileSearchPattern);
 			});
 			createFileSystemNodeTask.HandleErrors();
 			// Not tied to the browser's cancellation token, so a root added by the user survives a

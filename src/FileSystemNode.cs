@@ -49,8 +49,7 @@ namespace LANDETRO.DebuglogViewer
         {
             get
             {
-                var isDirectory = (this.FileSystemInfo is DirectoryInfo);
-                return isDirectory;
+                return this.FileSystemInfo is DirectoryInfo;
             }
         }
 
@@ -233,9 +232,7 @@ namespace LANDETRO.DebuglogViewer
 
         public override string ToString()
         {
-            var path = this.FullPath;
-
-            return path;
+            return this.FullPath;
         }
     }
 }

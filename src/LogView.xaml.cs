@@ -173,7 +173,7 @@ namespace LANDETRO.DebuglogViewer
             // Make sure we have a timer to work with:
             if (AutoScrollTimer == null)
                 AutoScrollTimer = new Timer(
-                      (state) => Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() => ScrollToBottom(true)))
+                      (state) => Dispatcher.Invoke(ClientErrorHandler.Current.Wrap(() => ScrollToBottom(true)))
                     , null
                     , Timeout.Infinite
                     , Timeout.Infinite
@@ -225,7 +225,7 @@ namespace LANDETRO.DebuglogViewer
             // Make sure we have a timer to work with:
             if (FilterTextUpdateTimer == null)
                 FilterTextUpdateTimer = new Timer(
-                      (state) => Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() => UpdateFilter()))
+                      (state) => Dispatcher.Invoke(ClientErrorHandler.Current.Wrap(() => UpdateFilter()))
                     , null
                     , Timeout.Infinite
                     , Timeout.Infinite
@@ -264,7 +264,7 @@ namespace LANDETRO.DebuglogViewer
                       lock (mergedDebuglogEntries)
                       {
                           Predicate<DebuglogEntry> filter = DebuglogEntry.ConstructPredicate(filterField, filterText);
-                          Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() =>
+                          Dispatcher.Invoke(ClientErrorHandler.Current.Wrap(() =>
                           {
                               if (!cancellationToken.IsCancellationRequested)
                                   MergedDebuglogEntries.Filter = filter;
@@ -295,7 +295,7 @@ namespace LANDETRO.DebuglogViewer
             // Make sure we have a timer to work with:
             if (SearchTextUpdateTimer == null)
                 SearchTextUpdateTimer = new Timer(
-                      (state) => Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() => PerformSearch(true, true)))
+                      (state) => Dispatcher.Invoke(ClientErrorHandler.Current.Wrap(() => PerformSearch(true, true)))
                     , null
                     , Timeout.Infinite
                     , Timeout.Infinite
@@ -337,7 +337,7 @@ namespace LANDETRO.DebuglogViewer
                       {
                           var searchSequence = ConstructSearchSequence(mergedDebuglogEntries, inclusive, forward);
                           DebuglogEntry match = searchSequence.FirstOrDefault((entry) => searchPredicate(entry));
-                          Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() =>
+                          Dispatcher.Invoke(ClientErrorHandler.Current.Wrap(() =>
                           {
                               // A search superseded by a newer one, or by replacing the
                               // collection, must not move the selection. If nothing matches, the
@@ -365,7 +365,7 @@ namespace LANDETRO.DebuglogViewer
             // synchronously through the dispatcher before the sequence is built. With no selection
             // it stays -1. Take(-1) and Take(0) are then empty and Skip(-1) and Skip(0) return
             // everything, so the search covers the whole list from the start.
-            Dispatcher.Invoke((Action)ClientErrorHandler.Current.Wrap(() =>
+            Dispatcher.Invoke(ClientErrorHandler.Current.Wrap(() =>
             {
                 Thread.VolatileWrite(ref selectedIndex, EntriesDataGrid.SelectedIndex);
             }));
