@@ -401,15 +401,15 @@ namespace LANDETRO.DebuglogViewer
             {
                 switch (field)
                 {
-                    case "Date & Time":
+                    case DebuglogEntry.DateTimeField:
                         return mergedDebuglogEntries.PermanentSet.Select((debuglogEntry) => debuglogEntry.DateTime.Date).Distinct().OrderBy((dateTime) => dateTime).Select((dateTime) => dateTime.ToString("yyyy-MM-dd")).ToList();
-                    case "Process ID":
+                    case DebuglogEntry.ProcessIDField:
                         return mergedDebuglogEntries.PermanentSet.Select((debuglogEntry) => debuglogEntry.ProcessID).Distinct().OrderBy((processID) => processID).Select((processID) => processID.ToString()).ToList();
-                    case "Thread ID":
+                    case DebuglogEntry.ThreadIDField:
                         return mergedDebuglogEntries.PermanentSet.Select((debuglogEntry) => debuglogEntry.ThreadID).Distinct().OrderBy((threadID) => threadID).Select((threadID) => threadID.ToString()).ToList();
-                    case "Event Type":
+                    case DebuglogEntry.EventTypeField:
                         return mergedDebuglogEntries.PermanentSet.Select((debuglogEntry) => debuglogEntry.EventType).Distinct().OrderBy((eventType) => eventType).ToList();
-                    case "Source":
+                    case DebuglogEntry.SourceField:
                         return mergedDebuglogEntries.PermanentSet.Select((debuglogEntry) => debuglogEntry.Source).Distinct().OrderBy((source) => source).ToList();
                     default:
                         return null;
@@ -495,8 +495,8 @@ namespace LANDETRO.DebuglogViewer
             // its SelectionChanged handler, which runs the first filter.
             ClientErrorHandler.Current.Execute(() =>
             {
-                filterFieldComboBox.SelectedItem = "All Fields";
-                searchFieldComboBox.SelectedItem = "Date & Time";
+                filterFieldComboBox.SelectedItem = DebuglogEntry.AllFields;
+                searchFieldComboBox.SelectedItem = DebuglogEntry.DateTimeField;
 
                 // Due to WPF's prioritization of the setter of the SelectProperty, we will need
                 // to register a TextChanged event handler on a TextBox inside the ComboBox (and
